@@ -28,6 +28,11 @@ namespace AlneTro
         // "latest" no GitHub) ou uma tag fixa, ex.: "v8.60".
         public static readonly string Tag = "cliente";
 
+        // Endereco da API de releases do GitHub. A variavel de ambiente
+        // ALNETRO_API aponta o launcher para outro servidor (ex.: testes).
+        public static readonly string ApiUrl =
+            Environment.GetEnvironmentVariable("ALNETRO_API") ?? "https://api.github.com";
+
         // Arquivo do cliente que o botao JOGAR abre.
         public static readonly string ClientExe = "Tibia.exe";
         // Linha de comando opcional, ex.: "host 203.0.113.1 7171 8.60"

@@ -174,7 +174,7 @@ namespace AlneTro
         // -------------------------------------------------------------
         private List<Asset> FetchAssets()
         {
-            string url = "https://api.github.com/repos/" + Config.Owner + "/" + Config.Repo
+            string url = Config.ApiUrl + "/repos/" + Config.Owner + "/" + Config.Repo
                        + "/releases/" + (Config.Tag == "latest" ? "latest"
                                                                 : "tags/" + Uri.EscapeDataString(Config.Tag));
             string json;
