@@ -228,7 +228,7 @@ namespace AlneTro
         private static void DrawText(Graphics g, string text, Font font, Color color, RectangleF rect, StringFormat format)
         {
             using (SolidBrush b = new SolidBrush(color))
-                g.DrawString(text ?? "", font, b, rect, format);
+                g.DrawString(text, font, b, rect, format);
         }
     }
 }
