@@ -147,8 +147,7 @@ namespace AlneTro
             marquee += 0.015f;
             if (marquee > 1f) marquee = 0f;
 
-            if (updater.Failed) button.Text = "TENTAR NOVAMENTE";
-            else button.Text = "JOGAR";
+            button.Text = updater.Failed ? "TENTAR NOVAMENTE" : "JOGAR";
             button.Enabled = updater.Done || updater.Failed;
             Invalidate();
         }
@@ -182,7 +181,7 @@ namespace AlneTro
             foreach (Spark s in sparks)
             {
                 float x = s.X + (float)Math.Sin(s.Phase) * s.Drift;
-                int alpha = (int)(Math.Max(0f, Math.Min(1f, s.Life)) * 255);
+                int alpha = (int)(s.Life * 255);
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(alpha, s.Gold ? GoldColor : PaleColor)))
                     g.FillEllipse(b, x - s.R, s.Y - s.R, s.R * 2, s.R * 2);
             }
