@@ -1,6 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
-
 namespace AlneTro
 {
     /// <summary>Partícula das fagulhas douradas do fundo.</summary>
