@@ -69,8 +69,8 @@ namespace AlneTro
             Indeterminate = true;
             Status = "Iniciando...";
             Detail = "";
-            System.Threading.Interlocked.Exchange(ref Downloaded, 0);
-            System.Threading.Interlocked.Exchange(ref Total, 0);
+            Interlocked.Exchange(ref Downloaded, 0);
+            Interlocked.Exchange(ref Total, 0);
             new Thread(Run) { IsBackground = true }.Start();
         }
 
@@ -106,8 +106,8 @@ namespace AlneTro
                 {
                     long total = 0;
                     foreach (Asset a in queue) total += a.Size;
-                    System.Threading.Interlocked.Exchange(ref Total, total);
-                    System.Threading.Interlocked.Exchange(ref Downloaded, 0);
+                    Interlocked.Exchange(ref Total, total);
+                    Interlocked.Exchange(ref Downloaded, 0);
 
                     int index = 0;
                     foreach (Asset a in queue)
@@ -119,7 +119,7 @@ namespace AlneTro
                         int attempt = 0;
                         while (true)
                         {
-                            long snapshot = System.Threading.Interlocked.Read(ref Downloaded);
+                            long snapshot = Interlocked.Read(ref Downloaded);
                             try
                             {
                                 Download(a);
@@ -128,7 +128,7 @@ namespace AlneTro
                             catch (FatalException) { throw; }
                             catch (Exception)
                             {
-                                System.Threading.Interlocked.Exchange(ref Downloaded, snapshot);
+                                Interlocked.Exchange(ref Downloaded, snapshot);
                                 attempt++;
                                 if (attempt >= 3) throw;
                                 Set("Erro de conexão, tentando de novo (" + attempt + "/2)...", a.Name, true);
@@ -297,7 +297,7 @@ namespace AlneTro
                 using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
                 {
                     if (offset > 0 && resp.StatusCode != HttpStatusCode.PartialContent) offset = 0;
-                    System.Threading.Interlocked.Add(ref Downloaded, offset);
+                    Interlocked.Add(ref Downloaded, offset);
                     using (Stream rs = resp.GetResponseStream())
                     using (FileStream fs = new FileStream(part, offset > 0 ? FileMode.Append : FileMode.Create,
                                                           FileAccess.Write, FileShare.None))
@@ -307,14 +307,14 @@ namespace AlneTro
                         while ((read = rs.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             fs.Write(buffer, 0, read);
-                            System.Threading.Interlocked.Add(ref Downloaded, read);
+                            Interlocked.Add(ref Downloaded, read);
                         }
                     }
                 }
             }
             else
             {
-                System.Threading.Interlocked.Add(ref Downloaded, offset);
+                Interlocked.Add(ref Downloaded, offset);
             }
 
             if (new FileInfo(part).Length != a.Size)
