@@ -348,8 +348,7 @@ namespace AlneTro
             try
             {
                 if (!File.Exists(cachePath)) return cache;
-                string[] lines = File.ReadAllLines(cachePath);
-                foreach (string line in lines)
+                foreach (string line in File.ReadAllLines(cachePath))
                 {
                     string[] p = line.Split('\t');
                     if (p.Length < 5) continue;
