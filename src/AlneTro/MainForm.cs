@@ -16,7 +16,7 @@ namespace AlneTro
     /// </summary>
     internal class MainForm : Form
     {
-        private static readonly Color Dark = Color.FromArgb(14, 10, 8);
+        private static readonly Color DarkColor = Color.FromArgb(14, 10, 8);
         private static readonly Color GoldColor = Color.FromArgb(232, 182, 64);
         private static readonly Color PaleColor = Color.FromArgb(255, 236, 196);
 
@@ -41,7 +41,7 @@ namespace AlneTro
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = Dark;
+            BackColor = DarkColor;
             DoubleBuffered = true;
 
             button = new Button();
@@ -49,7 +49,7 @@ namespace AlneTro
             button.Enabled = false;
             button.FlatStyle = FlatStyle.Flat;
             button.BackColor = GoldColor;
-            button.ForeColor = Dark;
+            button.ForeColor = DarkColor;
             button.Font = new Font("Segoe UI", 12f, FontStyle.Bold);
             button.Bounds = new Rectangle(200, 310, 240, 44);
             button.Click += OnButtonClick;
@@ -174,7 +174,7 @@ namespace AlneTro
 
             // fundo
             using (LinearGradientBrush bg = new LinearGradientBrush(ClientRectangle, Color.FromArgb(44, 30, 16),
-                                                                    Dark, LinearGradientMode.Vertical))
+                                                                    DarkColor, LinearGradientMode.Vertical))
                 g.FillRectangle(bg, ClientRectangle);
 
             // fagulhas: somem conforme Life vai de 1 a 0
